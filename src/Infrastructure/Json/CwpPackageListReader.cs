@@ -46,11 +46,11 @@ internal static class CwpPackageListReader
             // disk_quota 500 gives 524,288,000 bytes and disk_quota 0 gives null.
             packages.Add(new CwpPackage(
                 name,
-                DiskQuota: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "disk_quota")),
-                Bandwidth: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "bandwidth")),
-                EmailAccounts: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "email_accounts")),
-                Databases: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "databases")),
-                AdditionalDomains: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "addons_domains"))));
+                DiskLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "disk_quota")),
+                BandwidthLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "bandwidth")),
+                MailboxesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "email_accounts")),
+                DatabasesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "databases")),
+                DomainsLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "addons_domains"))));
         }
 
         return packages;

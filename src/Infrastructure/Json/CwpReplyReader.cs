@@ -128,7 +128,7 @@ internal static class CwpReplyReader
         }
 
         // Every string status other than OK, including an empty one, is Refused.
-        return IsOk(status.GetString()!) ? CwpReplyKind.Ok : CwpReplyKind.Refused;
+        return IsOk(status.GetString()!) ? CwpReplyKind.Accepted : CwpReplyKind.Refused;
     }
 
     /// <summary>The panel's sentence of a non-OK reply; null when <paramref name="raw"/> is not shaped like one, or carries no string to show.</summary>
