@@ -41,7 +41,7 @@ app.MapPost("/v1/{endpoint}", async (string endpoint, HttpRequest request) =>
         switch (endpoint, action)
         {
             case ("account", "add"):
-                return Add(form, Field);
+                return Add(Field, account);
             case ("account", "susp" or "unsp"):
                 var suspend = action == "susp";
                 if (account!.Suspended == suspend)
@@ -122,7 +122,7 @@ app.MapPost("/v1/{endpoint}", async (string endpoint, HttpRequest request) =>
 app.Run();
 return 0;
 
-IResult Add(IFormCollection form, Func<string, string?> field)
+IResult Add(Func<string, string?> field, CwpAccount? held)
 {
     foreach (var required in new[] { "domain", "user", "pass", "package", "email" })
     {
@@ -131,7 +131,7 @@ IResult Add(IFormCollection form, Func<string, string?> field)
             return Error($"{required} is required");
         }
     }
-    if (state.Accounts.Exists(held => Same(held.Username, field("user")!)))
+    if (held is not null)
     {
         return Error("user already exists");
     }
