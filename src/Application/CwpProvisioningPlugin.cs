@@ -429,6 +429,7 @@ public sealed class CwpProvisioningPlugin : ProvisioningProviderBase,
             if (!answer.AccessDenied)
             {
                 _logger.LogWarning("CWP refused the package list for server {ServerId}.", context.Server.ServerId);
+                return ValueResult<IReadOnlyList<PanelPackageDetails>, PanelRefusalReason>.Refused(PanelRefusalReason.RejectedByPanel);
             }
             return ValueResult<IReadOnlyList<PanelPackageDetails>, PanelRefusalReason>.Refused(PanelRefusalReason.CredentialsRejected);
         }

@@ -179,6 +179,8 @@ public sealed class RuleTests
         Assert.Equal(
             [new PanelPackageDetails("basic", null, null, null, null, null), new PanelPackageDetails("Basic", 1_048_576, null, null, 2, 3)],
             result.Value!);
+        Assert.Equal(PanelRefusalReason.RejectedByPanel,
+            (await _cwp.Answer(Refusal).Plugin().ListPackagesAsync(new PanelListPackagesContext(Server), CancellationToken.None)).Reason);
     }
 
     [Theory]
