@@ -170,6 +170,12 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
             return CwpAccountLookup.AccessDenied;
         }
 
+        // The panel naming the user as nonexistent is not found.
+        if (list.AccountMissing)
+        {
+            return CwpAccountLookup.NotFound;
+        }
+
         // A list that could not be read is answered as unknown, not as not found.
         if (list.Value is null)
         {

@@ -90,10 +90,13 @@ public sealed class RuleTests
     [Fact]
     public async Task UserDoesNotExistIsNotFound()
     {
-        _cwp.Answer("""{"status":"Error","msj":"User does not exist"}""");
+        const string missing = """{"status":"Error","msj":"User does not exist"}""";
+        _cwp.Answer(missing).Answer(missing);
 
         Assert.Equal(PanelActionResult.NotFound(), await Suspend());
         Assert.Single(_cwp.Posts);
+        Assert.Equal(ValueResult<PanelLoginDetails, PanelRefusalReason>.NotFound(),
+            await _cwp.Plugin().GetLoginDetailsAsync(new PanelAccountContext(Server, Service), CancellationToken.None));
     }
 
     [Theory]
