@@ -193,8 +193,8 @@ internal static class CwpReplyReader
     {
         try
         {
-            // Only JsonException is turned into null.
-            return JsonDocument.Parse(raw!);
+            // A null body and a JsonException are turned into null.
+            return raw is null ? null : JsonDocument.Parse(raw);
         }
         catch (JsonException)
         {
