@@ -8,6 +8,7 @@ using Renrelia.Hostpanel.Plugins.Cwp.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Configuration;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -75,12 +76,12 @@ public sealed class CwpProvisioningPlugin : ProvisioningProviderBase,
             context.Password,
             context.Package.Name,
             context.Client.Email!,
-            CwpAccountDefaults.InodeLimit(GetConfig("inode_limit")),
-            CwpAccountDefaults.Limit(GetConfig("process_limit"), 40),
-            CwpAccountDefaults.Limit(GetConfig("open_file_limit"), 150),
+            CwpAccountDefaults.InodeLimit(GetConfig(CwpConfigKeys.InodeLimit)),
+            CwpAccountDefaults.Limit(GetConfig(CwpConfigKeys.ProcessLimit), CwpAccountDefaults.DefaultProcessLimit),
+            CwpAccountDefaults.Limit(GetConfig(CwpConfigKeys.OpenFileLimit), CwpAccountDefaults.DefaultOpenFileLimit),
             context.Server.IpAddress!,
-            CwpAccountDefaults.Switch(GetConfig("autossl_on_create")),
-            CwpAccountDefaults.Switch(GetConfig("backup_on_create")));
+            CwpAccountDefaults.Switch(GetConfig(CwpConfigKeys.AutoSslOnCreate)),
+            CwpAccountDefaults.Switch(GetConfig(CwpConfigKeys.BackupOnCreate)));
 
         var reply = await _api.CreateAccountAsync(connection, account, ct);
         if (reply == CwpReplyKind.Accepted)
@@ -592,13 +593,13 @@ public sealed class CwpProvisioningPlugin : ProvisioningProviderBase,
         // A missing key is thrown, not returned as null. Null is kept for an address that cannot
         // be built, which callers report as a panel refusal.
         var key = CwpApiKey.Of(server) ?? throw new InvalidOperationException(NoApiKey);
-        var port = CwpAddress.UserPanelPort(GetConfig("user_panel_port"));
+        var port = CwpAddress.UserPanelPort(GetConfig(CwpConfigKeys.UserPanelPort));
 
         try
         {
             // BaseUrl can throw ArgumentException for a bad host name or port, and that is caught
             // below.
-            var api = server.BaseUrl(2304)!;
+            var api = server.BaseUrl(CwpAddress.DefaultApiPort)!;
             // The user panel address is always HTTPS on the configured user panel port, whatever
             // port and SSL setting the server record holds. The with expression leaves the saved
             // record as it was.

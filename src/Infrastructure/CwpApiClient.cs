@@ -6,6 +6,7 @@ using Hostpanel.Sdk.Plugins.Provisioning;
 using Renrelia.Hostpanel.Plugins.Cwp.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Enums;
 using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
@@ -54,7 +55,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
 
         // Null fields are left out of the posted body, so only what the new account sets reaches
         // the panel.
-        return SendAsync(connection, "/v1/account", form, ct);
+        return SendAsync(connection, CwpEndpoints.Account, form, ct);
     }
 
     /// <inheritdoc />
@@ -65,7 +66,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
     {
         return SendAsync(
             connection,
-            "/v1/account",
+            CwpEndpoints.Account,
             new CwpAccountForm
             {
                 Key = connection.ApiKey,
@@ -83,7 +84,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
     {
         return SendAsync(
             connection,
-            "/v1/account",
+            CwpEndpoints.Account,
             new CwpAccountForm
             {
                 Key = connection.ApiKey,
@@ -101,7 +102,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
     {
         return SendAsync(
             connection,
-            "/v1/account",
+            CwpEndpoints.Account,
             new CwpAccountForm
             {
                 Key = connection.ApiKey,
@@ -122,7 +123,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
         // the same action to /v1/account.
         return SendAsync(
             connection,
-            "/v1/changepass",
+            CwpEndpoints.ChangePassword,
             new CwpAccountForm
             {
                 Key = connection.ApiKey,
@@ -142,7 +143,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
     {
         return SendAsync(
             connection,
-            "/v1/account",
+            CwpEndpoints.Account,
             new CwpAccountForm
             {
                 Key = connection.ApiKey,
@@ -205,7 +206,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
             TimerHours = SessionTimerHours,
         };
 
-        var reply = await PostAsync(connection, "/v1/user_session", form, ct);
+        var reply = await PostAsync(connection, CwpEndpoints.UserSession, form, ct);
         var answer = Read(reply, body => CwpSessionReader.ReadUrl(body, username));
 
         // Only an unexplained empty answer is logged here; a refusal was already logged in
@@ -227,7 +228,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
         CancellationToken ct)
     {
         var form = new CwpAccountForm { Key = connection.ApiKey, Action = CwpAction.List };
-        var reply = await PostAsync(connection, "/v1/packages", form, ct);
+        var reply = await PostAsync(connection, CwpEndpoints.Packages, form, ct);
         var answer = Read(reply, CwpPackageListReader.Read);
 
         // The count is null when the list was unreadable or the account missing.
@@ -246,7 +247,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
         CancellationToken ct)
     {
         var form = new CwpAccountForm { Key = connection.ApiKey, Action = CwpAction.List, User = username };
-        var reply = await PostAsync(connection, "/v1/accountdetail", form, ct);
+        var reply = await PostAsync(connection, CwpEndpoints.AccountDetail, form, ct);
         return Read(reply, CwpUsageReader.Read);
     }
 
@@ -254,7 +255,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
     public Task<CwpReplyKind> TestConnectionAsync(CwpConnection connection, CancellationToken ct)
     {
         // Only the key is sent; no action is named.
-        return SendAsync(connection, "/v1/testconex", new CwpAccountForm { Key = connection.ApiKey }, ct);
+        return SendAsync(connection, CwpEndpoints.TestConnection, new CwpAccountForm { Key = connection.ApiKey }, ct);
     }
 
     /// <inheritdoc />
@@ -272,7 +273,7 @@ internal sealed class CwpApiClient(IPanelTransport transport, PluginHttp http, I
         CancellationToken ct)
     {
         var form = new CwpAccountForm { Key = connection.ApiKey, Action = CwpAction.List, User = username };
-        var reply = await PostAsync(connection, "/v1/account", form, ct);
+        var reply = await PostAsync(connection, CwpEndpoints.Account, form, ct);
 
         // Logged before Read, so an unrecognised body is recorded even when Read then yields no
         // list; refusals were logged in PostAsync and are skipped.
