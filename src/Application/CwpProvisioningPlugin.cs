@@ -458,15 +458,15 @@ public sealed class CwpProvisioningPlugin : ProvisioningProviderBase,
                 return PanelConnectionTestResult.Failed(PanelConnectionOutcome.NotConfigured);
             }
 
-            var existing = await _api.TestConnectionAsync(connection, ct);
+            var reply = await _api.TestConnectionAsync(connection, ct);
             // An unreadable reply means the panel did not answer as CWP, which is told apart from
             // a key it turned down.
-            if (existing == CwpReplyKind.Unreadable)
+            if (reply == CwpReplyKind.Unreadable)
             {
                 return PanelConnectionTestResult.Failed(PanelConnectionOutcome.Unreachable);
             }
 
-            if (existing == CwpReplyKind.Accepted)
+            if (reply == CwpReplyKind.Accepted)
             {
                 // Listing the accounts is a read the key is already allowed to make.
                 return PanelConnectionTestResult.Connected(accountsUsed: await CountAccountsAsync(connection, ct));
@@ -474,7 +474,7 @@ public sealed class CwpProvisioningPlugin : ProvisioningProviderBase,
 
             // Access denied is the expected way for a key to fail, so only other refusals are
             // logged.
-            if (existing != CwpReplyKind.AccessDenied)
+            if (reply != CwpReplyKind.AccessDenied)
             {
                 _logger.LogWarning("CWP refused the connection test for server {ServerId}.", server.ServerId);
             }

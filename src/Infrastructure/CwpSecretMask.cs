@@ -51,7 +51,7 @@ internal static class CwpSecretMask
     /// </summary>
     private static string MaskFragments(string text, string secret)
     {
-        var unmasked = new StringBuilder(text.Length);
+        var masked = new StringBuilder(text.Length);
         var index = 0;
 
         while (index < text.Length)
@@ -62,16 +62,16 @@ internal static class CwpSecretMask
             // run of 7 key characters is kept, a run of 8 becomes the mask.
             if (length >= MinFragmentLength)
             {
-                unmasked.Append(Mask);
+                masked.Append(Mask);
                 index += length;
                 continue;
             }
 
-            unmasked.Append(text[index]);
+            masked.Append(text[index]);
             index++;
         }
 
-        return unmasked.ToString();
+        return masked.ToString();
     }
 
     /// <summary>The length of the longest run of the key's own characters at a point in the text.</summary>
