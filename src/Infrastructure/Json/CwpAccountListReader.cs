@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
@@ -33,7 +34,7 @@ internal static class CwpAccountListReader
         using var document = JsonDocument.Parse(raw);
         // A missing msj, a null msj, or any sentence at all counts as no accounts. The sentence is
         // not compared with NoRecordsSentence here; only IsRecognised does that.
-        if (!document.RootElement.TryGetProperty("msj", out var payload)
+        if (!document.RootElement.TryGetProperty(CwpWireFields.Message, out var payload)
             || payload.ValueKind is JsonValueKind.String or JsonValueKind.Null)
         {
             return Array.Empty<CwpAccountDetail>();
@@ -51,7 +52,7 @@ internal static class CwpAccountListReader
         {
             // Entries that are not objects, or that lack a non-blank string username, are skipped
             // without failing the rest of the list.
-            var username = entry.ValueKind == JsonValueKind.Object ? CwpJson.ReadString(entry, "username") : null;
+            var username = entry.ValueKind == JsonValueKind.Object ? CwpJson.ReadString(entry, CwpWireFields.ListUser) : null;
             if (string.IsNullOrWhiteSpace(username))
             {
                 continue;
@@ -59,12 +60,12 @@ internal static class CwpAccountListReader
 
             // Only a status of "suspended" in any letter case marks the account suspended. A
             // missing or other status reads as active.
-            var state = CwpJson.ReadString(entry, "status");
+            var state = CwpJson.ReadString(entry, CwpWireFields.ListStatus);
             accounts.Add(new CwpAccountDetail(
                 username,
-                CwpJson.ReadString(entry, "domain") ?? string.Empty,
+                CwpJson.ReadString(entry, CwpWireFields.Domain) ?? string.Empty,
                 string.Equals(state, SuspendedState, StringComparison.OrdinalIgnoreCase),
-                CwpJson.ReadString(entry, "package_name"))
+                CwpJson.ReadString(entry, CwpWireFields.PackageName))
             {
                 IpAddress = ReadIpAddress(entry),
             });
@@ -86,7 +87,7 @@ internal static class CwpAccountListReader
             // The empty-list sentence is matched after trimming and case-insensitively. Any other
             // sentence makes the reply unrecognised.
             return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("msj", out var payload)
+                && document.RootElement.TryGetProperty(CwpWireFields.Message, out var payload)
                 && (payload.ValueKind == JsonValueKind.Array
                     || (payload.ValueKind == JsonValueKind.String
                         && string.Equals(payload.GetString()?.Trim(), NoRecordsSentence, StringComparison.OrdinalIgnoreCase)));
@@ -105,7 +106,7 @@ internal static class CwpAccountListReader
     {
         // IPAddress.TryParse also accepts short IPv4 forms such as "10.1" or a bare number.
         // Requiring exactly three dots rejects those, while IPv6 passes unchecked.
-        var address = CwpJson.ReadString(entry, "ip_address")?.Trim();
+        var address = CwpJson.ReadString(entry, CwpWireFields.ListIpAddress)?.Trim();
 
         return System.Net.IPAddress.TryParse(address, out var parsed)
             && (parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
@@ -29,10 +30,10 @@ internal static class CwpAccountLookupReader
             var root = document.RootElement;
 
             if (root.ValueKind != JsonValueKind.Object
-                || !root.TryGetProperty("status", out var statusProp)
+                || !root.TryGetProperty(CwpWireFields.Status, out var statusProp)
                 || statusProp.ValueKind != JsonValueKind.String
                 || !CwpReplyReader.IsOk(statusProp.GetString())
-                || !root.TryGetProperty("msj", out var msjProp))
+                || !root.TryGetProperty(CwpWireFields.Message, out var msjProp))
             {
                 return CwpAccountLookup.Unknown;
             }
@@ -68,7 +69,7 @@ internal static class CwpAccountLookupReader
         // A missing domain becomes an empty string, while a missing package stays null.
         return CwpAccountLookup.Found(new CwpAccountDetail(
             user,
-            CwpJson.ReadString(entry, "domain") ?? string.Empty,
+            CwpJson.ReadString(entry, CwpWireFields.Domain) ?? string.Empty,
             suspended,
             CwpJson.ReadString(entry, "package")));
     }

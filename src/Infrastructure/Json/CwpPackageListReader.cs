@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
@@ -24,7 +25,7 @@ internal static class CwpPackageListReader
         using var document = JsonDocument.Parse(raw);
         // Unlike the account list, a sentence or missing msj throws. No empty-package sentence is
         // accepted.
-        if (!document.RootElement.TryGetProperty("msj", out var payload) || payload.ValueKind != JsonValueKind.Array)
+        if (!document.RootElement.TryGetProperty(CwpWireFields.Message, out var payload) || payload.ValueKind != JsonValueKind.Array)
         {
             throw new InvalidOperationException(NotAList);
         }
@@ -35,7 +36,7 @@ internal static class CwpPackageListReader
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var entry in payload.EnumerateArray())
         {
-            var name = entry.ValueKind == JsonValueKind.Object ? CwpJson.ReadString(entry, "package_name") : null;
+            var name = entry.ValueKind == JsonValueKind.Object ? CwpJson.ReadString(entry, CwpWireFields.PackageName) : null;
             // Because || short-circuits, blank names never reach the set.
             if (string.IsNullOrWhiteSpace(name) || !seen.Add(name))
             {
@@ -46,11 +47,11 @@ internal static class CwpPackageListReader
             // disk_quota 500 gives 524,288,000 bytes and disk_quota 0 gives null.
             packages.Add(new CwpPackage(
                 name,
-                DiskLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "disk_quota")),
-                BandwidthLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, "bandwidth")),
-                MailboxesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "email_accounts")),
-                DatabasesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "databases")),
-                DomainsLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, "addons_domains"))));
+                DiskLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, CwpWireFields.PackageDiskQuota)),
+                BandwidthLimitBytes: CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(entry, CwpWireFields.BandwidthQuota)),
+                MailboxesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, CwpWireFields.EmailAccounts)),
+                DatabasesLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, CwpWireFields.PackageDatabases)),
+                DomainsLimit: CwpQuota.CountLimit(CwpJson.ReadWholeNumber(entry, CwpWireFields.AddonDomains))));
         }
 
         return packages;

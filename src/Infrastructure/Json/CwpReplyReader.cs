@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
@@ -50,7 +51,7 @@ internal static class CwpReplyReader
     /// <summary>
     /// The members a reply may carry its sentence in, in the order they are looked at.
     /// </summary>
-    private static readonly string[] ErrorMessageMembers = ["msj", "result", "message"];
+    private static readonly string[] ErrorMessageMembers = [CwpWireFields.Message, CwpWireFields.Result, CwpWireFields.ErrorMessage];
 
     /// <summary>Whether an HTTP status means the request was refused access: <c>401</c> or <c>403</c>.</summary>
     public static bool IsAccessStatus(HttpStatusCode status) =>
@@ -121,7 +122,7 @@ internal static class CwpReplyReader
         // A status that is missing or not a string, such as a number, means the body is not a
         // panel reply.
         if (root.ValueKind != JsonValueKind.Object
-            || !root.TryGetProperty("status", out var status)
+            || !root.TryGetProperty(CwpWireFields.Status, out var status)
             || status.ValueKind != JsonValueKind.String)
         {
             throw new InvalidOperationException(NotPanelApi);
@@ -143,7 +144,7 @@ internal static class CwpReplyReader
         }
 
         var root = document.RootElement;
-        return root.TryGetProperty("status", out var status)
+        return root.TryGetProperty(CwpWireFields.Status, out var status)
                && status.ValueKind == JsonValueKind.String
                && !IsOk(status.GetString()!)
             ? ReadSentence(root)

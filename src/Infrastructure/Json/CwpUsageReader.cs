@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Cwp.Domain;
+using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
@@ -23,12 +24,12 @@ internal static class CwpUsageReader
             // Each condition must hold in turn: a string status that is OK, result an object, and
             // account_info an object inside it.
             if (root.ValueKind != JsonValueKind.Object
-                || !root.TryGetProperty("status", out var status)
+                || !root.TryGetProperty(CwpWireFields.Status, out var status)
                 || status.ValueKind != JsonValueKind.String
                 || !CwpReplyReader.IsOk(status.GetString()!)
-                || !root.TryGetProperty("result", out var result)
+                || !root.TryGetProperty(CwpWireFields.Result, out var result)
                 || result.ValueKind != JsonValueKind.Object
-                || !result.TryGetProperty("account_info", out var info)
+                || !result.TryGetProperty(CwpWireFields.AccountInfo, out var info)
                 || info.ValueKind != JsonValueKind.Object)
             {
                 return null;
@@ -38,16 +39,16 @@ internal static class CwpUsageReader
             // ByteLimit and CountLimit, so a zero limit reads as no cap. For example, space_usage
             // 0 gives 0 bytes and space_disk 0 gives null.
             return new CwpUsage(
-                CwpQuota.Bytes(CwpJson.ReadWholeNumber(info, "space_usage")),
-                CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(info, "space_disk")),
-                CwpQuota.Bytes(CwpJson.ReadWholeNumber(info, "bandwidth_used")),
-                CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(info, "bandwidth")),
-                CwpQuota.Count(CwpJson.ReadWholeNumber(info, "email_accounts_used")),
-                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, "email_accounts")),
-                CwpQuota.Count(CwpJson.ReadWholeNumber(info, "db_used")),
-                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, "db_max")),
+                CwpQuota.Bytes(CwpJson.ReadWholeNumber(info, CwpWireFields.DiskUsed)),
+                CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(info, CwpWireFields.DiskQuota)),
+                CwpQuota.Bytes(CwpJson.ReadWholeNumber(info, CwpWireFields.BandwidthUsed)),
+                CwpQuota.ByteLimit(CwpJson.ReadWholeNumber(info, CwpWireFields.BandwidthQuota)),
+                CwpQuota.Count(CwpJson.ReadWholeNumber(info, CwpWireFields.EmailAccountsUsed)),
+                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, CwpWireFields.EmailAccounts)),
+                CwpQuota.Count(CwpJson.ReadWholeNumber(info, CwpWireFields.DatabasesUsed)),
+                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, CwpWireFields.DatabasesMax)),
                 CountDomains(result),
-                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, "addons_domains")));
+                CwpQuota.CountLimit(CwpJson.ReadWholeNumber(info, CwpWireFields.AddonDomains)));
         }
         catch (JsonException)
         {
@@ -60,5 +61,5 @@ internal static class CwpUsageReader
     /// so the column reads as unknown rather than as an account with nothing on it.
     /// </summary>
     private static int? CountDomains(JsonElement result) =>
-        result.TryGetProperty("domains", out var domains) && domains.ValueKind == JsonValueKind.Array ? domains.GetArrayLength() : null;
+        result.TryGetProperty(CwpWireFields.Domains, out var domains) && domains.ValueKind == JsonValueKind.Array ? domains.GetArrayLength() : null;
 }
