@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Renrelia.Hostpanel.Plugins.Cwp.Domain;
 
 /// <summary>
-/// The resource limits handed to CWP's v.1=account-add, parsed from per-server settings with fallbacks
+/// The resource limits handed to CWP's account <c>add</c>, parsed from per-server settings with fallbacks
 /// when nothing usable is configured.
 /// </summary>
 public static class CwpAccountDefaults

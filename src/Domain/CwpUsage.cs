@@ -2,7 +2,7 @@ namespace Renrelia.Hostpanel.Plugins.Cwp.Domain;
 
 /// <summary>
 /// Current resource usage for a CWP user, sourced from the
-/// <c>GET /index.php?module=api&amp;action=usage&amp;key=v_user&amp;user=NAME</c>
+/// <c>/v1/accountdetail</c>
 /// endpoint.
 /// </summary>
 /// <remarks>

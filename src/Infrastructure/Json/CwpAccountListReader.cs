@@ -6,7 +6,7 @@ using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
 /// <summary>
-/// Reads CWP's <c>v.1=list-accounts</c> reply — the answer to "do you know this login already?".
+/// Reads CWP's <c>/v1/account</c> list reply — the answer to "do you know this login already?".
 /// </summary>
 internal static class CwpAccountListReader
 {

@@ -5,7 +5,7 @@ using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
-/// <summary>Reads CWP's <c>v.1=packages-list</c> reply.</summary>
+/// <summary>Reads CWP's <c>/v1/packages</c> reply.</summary>
 internal static class CwpPackageListReader
 {
     private const string NotAList = "The panel answered something that is not its package list.";

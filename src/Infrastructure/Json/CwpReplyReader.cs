@@ -9,7 +9,7 @@ namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 /// <summary>
 /// Reads the shapes CWP answers a call in, deliberately by hand rather than through a typed wire
 /// record: the envelope is one <c>status</c> string and a <c>msj</c> that may be a sentence, a list or an
-/// object. <c>v.1=access</c>, which does send back a typed envelope, keeps its own reader.
+/// object. <c>/v1/user_session</c>, which does send back a typed envelope, keeps its own reader.
 /// </summary>
 internal static class CwpReplyReader
 {

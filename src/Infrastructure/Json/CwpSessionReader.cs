@@ -4,7 +4,7 @@ using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
 /// <summary>
-/// Reads the single-use link out of <c>v.1=access</c>. Kept apart from the PHP-API readers, since this
+/// Reads the single-use link out of <c>/v1/user_session</c>. Kept apart from the PHP-API readers, since this
 /// reply is decoded into a typed envelope.
 /// </summary>
 internal static class CwpSessionReader

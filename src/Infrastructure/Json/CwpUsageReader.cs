@@ -5,7 +5,7 @@ using Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Json;
 
 /// <summary>
-/// Reads the <c>account_info</c> block of <c>v.1=account-details</c> — CWP's one-call summary of an
+/// Reads the <c>account_info</c> block of <c>/v1/accountdetail</c> — CWP's one-call summary of an
 /// account's usage and quotas — and counts the domain list by hand.
 /// </summary>
 internal static class CwpUsageReader

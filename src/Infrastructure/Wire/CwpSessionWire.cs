@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Renrelia.Hostpanel.Plugins.Cwp.Infrastructure.Wire;
 
 /// <summary>
-/// The reply envelope of <c>access</c>, which sends back a single-use login link for an account.
+/// The reply envelope of <c>/v1/user_session</c>, which sends back a single-use login link for an account.
 /// </summary>
 internal sealed record CwpSessionWire
 {
@@ -22,7 +22,7 @@ internal sealed record CwpSessionWire
 }
 
 /// <summary>
-/// The <c>msj</c> object inside a successful <c>access</c> reply: <c>details</c> holds one row per
+/// The <c>msj</c> object inside a successful <c>/v1/user_session</c> reply: <c>details</c> holds one row per
 /// account named in the request, and the link to end up on is the row whose <c>user</c> matches.
 /// </summary>
 internal sealed record CwpSessionPayloadWire
@@ -31,7 +31,7 @@ internal sealed record CwpSessionPayloadWire
     public List<CwpSessionDetailWire>? Details { get; init; }
 }
 
-/// <summary>One account's entry inside an <c>access</c> reply's <c>details</c>.</summary>
+/// <summary>One account's entry inside a <c>/v1/user_session</c> reply's <c>details</c>.</summary>
 internal sealed record CwpSessionDetailWire
 {
     /// <summary>
